@@ -125,8 +125,8 @@ namespace SettingsExport
                     if (currentType.Contains("Unsigned") && !has_constraint)
                     {
                         range = (Microsoft.Office.Interop.Excel.Range)used.Cells[i, 12];
-                        range.Validation.Add(XlDVType.xlValidateList, XlDVAlertStyle.xlValidAlertStop,
-                          XlFormatConditionOperator.xlGreater, 0, null);
+                        range.Validation.Add(XlDVType.xlValidateWholeNumber, XlDVAlertStyle.xlValidAlertStop,
+                          XlFormatConditionOperator.xlGreaterEqual, 0, null);
                         range.Validation.IgnoreBlank = false;
                         range.Validation.ErrorTitle = "Invalid value";
                         range.Validation.ErrorMessage = "Please enter a valid attribute value";
@@ -171,8 +171,8 @@ namespace SettingsExport
                                     // which the worker sets to en-US, so "1.5" reads as 1.5. Text
                                     // that is not a number throws FormatException and ends the
                                     // whole pass.
-                                    double min = float.Parse(((MinMaxConstraint)att._constraint).min);
-                                    double max = float.Parse(((MinMaxConstraint)att._constraint).max);
+                                    double min = double.Parse(((MinMaxConstraint)att._constraint).min);
+                                    double max = double.Parse(((MinMaxConstraint)att._constraint).max);
                                     range.Validation.Add(XlDVType.xlValidateDecimal, XlDVAlertStyle.xlValidAlertStop,
                                         XlFormatConditionOperator.xlBetween, min, max);
                                     range.Validation.InCellDropdown = false;
@@ -332,9 +332,8 @@ namespace SettingsExport
                             Attribute att = get_attr(used, i);
 
                             // Maps a default column to its index in default_values. Example:
-                            // column 13 gives (13-13)/2-1 = -1, raised to 0; column 15 gives 0;
-                            // column 17 gives 1. Columns 13 and 15 therefore both read entry 0.
-                            int indexObj = Math.Max((currentColumn - 13) / 2 - 1, 0);
+                            // column 13 gives 0, column 15 gives 1, column 17 gives 2.
+                            int indexObj = (currentColumn - 13) / 2;
                             if (att != null && att.default_values != null && indexObj < att.default_values.Count)
                             {
                                 string val = att.default_values[indexObj].ToString();
@@ -450,10 +449,10 @@ namespace SettingsExport
                 for (int i = 0; i < 3; i++)
                     ((Excel.Range)excelWorksheet.Cells[1, 9]).EntireColumn.Delete(Type.Missing);
 
-                // used was captured before the three deletions, so Columns.Count still holds the
-                // old width. Deleting every second column from the right, down to 10, removes the
-                // default columns. The second loop then blanks any headers left over past column
-                // 9.
+                // used is read again after the three deletions. Deleting every second column from
+                // the right, down to 10, removes the default columns. The second loop then blanks
+                // any headers left over past column 9.
+                used = excelWorksheet.UsedRange;
                 int col;
                 // delete "Default" columns, if any
                 for (col = used.Columns.Count; col >= 10; col -= 2)

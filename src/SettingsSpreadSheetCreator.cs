@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Reflection;
 
 using Microsoft.Win32;
 
@@ -26,7 +27,8 @@ namespace SettingsExport
 			try 
 			{
 				obj = Activator.CreateInstance(
-					Type.GetTypeFromProgID(progID));
+					Type.GetTypeFromProgID(progID) ?? Array.Find(typeof(Microsoft.Office.Interop.Excel.ApplicationClass).Assembly.GetTypes(),
+						t => t.GetCustomAttribute<System.Runtime.InteropServices.ProgIdAttribute>()?.Value == progID));
 			}
 			catch (ArgumentNullException) 
 			{
@@ -34,7 +36,7 @@ namespace SettingsExport
 			}
 			finally 
 			{
-				if (obj != null)
+				if (obj != null && System.Runtime.InteropServices.Marshal.IsComObject(obj))
 				{
 					// Each probe starts an Excel instance, which is released at once so no process
 					// lingers.
@@ -197,7 +199,7 @@ namespace SettingsExport
 				for(int k=0;k<input_files.Length;++k)
 				{
 					
-					int lastSlash=input_files[k].LastIndexOf("\\");
+					int lastSlash=input_files[k].LastIndexOf(Path.DirectorySeparatorChar);
 					
 					if (state==1)
 					{

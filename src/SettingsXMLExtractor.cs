@@ -242,6 +242,7 @@ namespace SettingsExport
 					tmp+=": "+iErr+"\n";
 					// ASCII encoding, so non-ASCII characters in messages are written as '?'.
 					_logStream.Write(_encoding.GetBytes(tmp),0,_encoding.GetByteCount(tmp));
+					_logStream.Flush();
 				}
 		}
 	}
