@@ -49,9 +49,11 @@ public class ProgramTests
         return (process.ExitCode, output);
     }
 
-    static string Cell(XDocument sheet, int row, int column) =>
-        (string)sheet.Descendants(ss + "Row").Single(r => (int)r.Attribute(ss + "Index") == row)
+    static XElement Data(XDocument sheet, int row, int column) =>
+        sheet.Descendants(ss + "Row").Single(r => (int)r.Attribute(ss + "Index") == row)
             .Elements(ss + "Cell").SingleOrDefault(c => (int)c.Attribute(ss + "Index") == column)?.Element(ss + "Data");
+
+    static string Cell(XDocument sheet, int row, int column) => (string)Data(sheet, row, column);
 
     static string Validation(XDocument sheet, string range) =>
         string.Join("|", sheet.Descendants(x + "DataValidation").Single(v => (string)v.Element(x + "Range") == range)
@@ -87,8 +89,7 @@ public class ProgramTests
     {
         Run("-xml", "meta", "-csv", "in/a.csv", "-xls", "a.xls");
         XDocument sheet = XDocument.Load(Path.Combine(dir, "a.xls"));
-        sheet.Descendants(ss + "Row").Single(r => (int)r.Attribute(ss + "Index") == 6).Elements(ss + "Cell")
-            .Single(c => (int)c.Attribute(ss + "Index") == 14).Element(ss + "Data").Value = "25";
+        Data(sheet, 6, 14).Value = "25";
         Directory.CreateDirectory(Path.Combine(dir, "xls"));
         sheet.Save(Path.Combine(dir, "xls", "a.xls"));
 
