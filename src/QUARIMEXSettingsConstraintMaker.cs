@@ -491,23 +491,7 @@ namespace SettingsExport
          */
         public void UnProtectSheet()
         {
-            ((Excel.Worksheet)_book.Worksheets[1]).Protect(
-                null, // password
-                null, // drawingObjects
-                false, // contents
-                null, // scenarios
-                false, // userInterfaceOnly
-                false, // allowFormattingCells
-                false, // allowFormattingColumns
-                false, // allowFormattingRows
-                false, // allowInsertingColumns
-                false, // allowInsertingRows
-                false, // allowInsertingHyperlinks
-                false, // allowDeletingColumns
-                false, // allowDeletingRows
-                false, // allowSorting
-                false, // allowFiltering
-                false); // allowUsingPivotTables
+            ((Excel.Worksheet)_book.Worksheets[1]).Unprotect(null); // password
         }
 
     }

@@ -59,9 +59,8 @@ namespace SettingsExport
             Excel.Workbooks workbooks = _app.Workbooks;
             try
             {
-                // Opened as editable (ReadOnly=false) and with repair on load. A failure is only
-                // logged and _book keeps its previous value, so the 0 returned does not signal
-                // success.
+                // Opened as editable (ReadOnly=false) and with repair on load. A failure is
+                // logged and returns -1; _book then keeps its previous value and must not be used.
                 _book = workbooks.Open(iPath, Type.Missing, false, Type.Missing, Type.Missing,
                 Type.Missing, true, Excel.XlPlatform.xlWindows, Type.Missing, Type.Missing, false, Type.Missing,
                 false, true, Excel.XlCorruptLoad.xlRepairFile);
@@ -70,6 +69,7 @@ namespace SettingsExport
             {
                 Console.Out.WriteLine("Failed opening CSV file " + iPath);
                 Console.Out.WriteLine(e.ToString());
+                return -1;
             }
             return 0;
         }
@@ -91,6 +91,7 @@ namespace SettingsExport
             {
                 Console.Out.WriteLine("Failed opening XLS file " + iPath);
                 Console.Out.WriteLine(e.ToString());
+                return -1;
             }
             return 0;
         }

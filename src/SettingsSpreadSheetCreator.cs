@@ -158,7 +158,7 @@ namespace SettingsExport
 				
 				if (state==1)
 				{
-					worker.OpenCSVFile(input_dir);
+					if (worker.OpenCSVFile(input_dir)!=0) { worker.Quit(); Environment.Exit(-1); }
 					
 					// The maker calls must run in this order, with ProtectSheet last so the
 					// earlier edits are made before the sheet is locked.
@@ -178,7 +178,7 @@ namespace SettingsExport
 				{
 					if (state==2) 
 					{
-						worker.OpenXLSFile(input_dir);
+						if (worker.OpenXLSFile(input_dir)!=0) { worker.Quit(); Environment.Exit(-1); }
 					
 						QUARIMEXSettingsConstraintMaker maker=new QUARIMEXSettingsConstraintMaker(worker._book,extrator._GlobalList,".xls");
 					
@@ -203,7 +203,7 @@ namespace SettingsExport
 					
 					if (state==1)
 					{
-						worker.OpenCSVFile(input_files[k]);
+						if (worker.OpenCSVFile(input_files[k])!=0) continue;
 						
 						QUARIMEXSettingsConstraintMaker maker=new QUARIMEXSettingsConstraintMaker(worker._book,extrator._GlobalList,".csv");
 						
@@ -222,7 +222,7 @@ namespace SettingsExport
 					{
 						if (state==2) 
 						{
-							worker.OpenXLSFile(input_files[k]);
+							if (worker.OpenXLSFile(input_files[k])!=0) continue;
 						
 							QUARIMEXSettingsConstraintMaker maker=new QUARIMEXSettingsConstraintMaker(worker._book,extrator._GlobalList,".xls");
 						

@@ -117,10 +117,10 @@ namespace SettingsExport
 						_RepoTable.Add(newAttr._name,newAttr);
 					
 				} while(_reader.ReadToFollowing("st:attribute") && !_reader.EOF);
-				// Clearing the table makes the next call look up the repository again from the
-				// next file's st:Description.
-				_RepoTable=null;
 			}
+			// Clearing the table makes the next call look up the repository again from the
+			// next file's st:Description, also after a file with no st:attributes.
+			_RepoTable=null;
 			return 0;
 		}
 		
@@ -131,8 +131,11 @@ namespace SettingsExport
 			_reader.MoveToElement();
 			
 			// A missing or blank role still yields the attribute, with help text "Undocumented".
-			bool isRole=_reader.ReadToFollowing("st:role");
-			String helptext=_reader.ReadString();
+			// The role is looked for only as the first child, so a missing one is not taken from
+			// the next attribute.
+			_reader.Read();
+			bool isRole=_reader.IsStartElement("st:role");
+			String helptext=isRole?_reader.ReadString():"";
 			if ((isRole)&&(helptext!="")&&(helptext.Trim()!=""))
 				iAttr._helpText=helptext;
 			else
@@ -142,6 +145,8 @@ namespace SettingsExport
 			}
 			_reader.MoveToElement();
 			
+			// Without a role the reader already stands on the constraint element.
+			if (isRole)
 			do 
 			{
 			  _reader.Read();

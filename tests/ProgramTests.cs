@@ -14,7 +14,7 @@ public class ProgramTests
   <st:attribute Name=""Mode""><st:role>Colour mode</st:role><st:detailedRole>Auto follows the day</st:detailedRole>
     <st:type><st:enum><st:value>Auto</st:value><st:value>Night</st:value></st:enum><st:default size=""1""><st:value>Auto</st:value></st:default></st:type></st:attribute>
   <st:attribute Name=""Enabled""><st:role> </st:role><st:type><st:default><st:value>TRUE</st:value></st:default></st:type></st:attribute>
-  <st:attribute Name=""Timeout""><st:role>Seconds before standby</st:role><st:type><st:default><st:value>30</st:value></st:default></st:type></st:attribute>
+  <st:attribute Name=""Timeout""><st:type><st:default><st:value>30</st:value></st:default></st:type></st:attribute>
   <st:attribute Name=""Levels""><st:role>Dimming levels</st:role>
     <st:type><st:min>0</st:min><st:max>100</st:max><st:default size=""2""><st:value>10</st:value><st:value>20</st:value></st:default></st:type></st:attribute>
 </st:attributes></st:Description></st:settings>";
@@ -92,6 +92,7 @@ public class ProgramTests
         Data(sheet, 6, 14).Value = "25";
         Directory.CreateDirectory(Path.Combine(dir, "xls"));
         sheet.Save(Path.Combine(dir, "xls", "a.xls"));
+        File.WriteAllText(Path.Combine(dir, "xls", "b.xls"), "not a spreadsheet");
 
         Run("-xml", "meta", "-xls", "xls/a.xls", "-csv", "a.csv");
         Directory.CreateDirectory(Path.Combine(dir, "out"));
@@ -100,6 +101,7 @@ public class ProgramTests
         string[] expected = Csv.Replace("Levels,Float,FALSE,Unlocked,,10,20", "Levels,Float,TRUE,Unlocked,,10,25").Split('\n')[..^1];
         Assert.Equal(expected, File.ReadAllLines(Path.Combine(dir, "a.csv")).Select(l => l.TrimEnd(',')));
         Assert.Equal(File.ReadAllText(Path.Combine(dir, "a.csv")), File.ReadAllText(Path.Combine(dir, "out", "a.xls.csv")));
+        Assert.False(File.Exists(Path.Combine(dir, "out", "b.xls.csv")));
     }
 
     [Fact]
@@ -124,10 +126,14 @@ public class ProgramTests
     [Fact]
     public void ExtractorReadsConstraintsDefaultsAndRoles()
     {
+        File.WriteAllText(Path.Combine(dir, "empty.xml"), @"<st:settings xmlns:st=""urn:settings""><st:Description name=""Empty""/></st:settings>");
         SettingsXMLExtractor extractor = new SettingsXMLExtractor(null);
-        extractor.Open(Path.Combine(dir, "meta", "display.xml"));
-        extractor.RetrieveAttributes();
-        extractor.Close();
+        foreach (string file in new[] { "empty.xml", "meta/display.xml" })
+        {
+            extractor.Open(Path.Combine(dir, file));
+            extractor.RetrieveAttributes();
+            extractor.Close();
+        }
         System.Collections.Hashtable display = (System.Collections.Hashtable)extractor._GlobalList["Display"];
         SettingsExport.Attribute Attr(string name) => (SettingsExport.Attribute)display[name];
 
@@ -139,6 +145,7 @@ public class ProgramTests
         Assert.Equal(new object[] { "10", "20" }, Attr("Levels").default_values.ToArray());
         Assert.Null(Attr("Enabled")._constraint);
         Assert.Equal("Undocumented", Attr("Enabled")._helpText);
+        Assert.Equal(("Undocumented", "30"), (Attr("Timeout")._helpText, (string)Attr("Timeout").default_values[0]));
         Assert.Equal(5, display.Count);
     }
 }

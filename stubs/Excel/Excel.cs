@@ -160,6 +160,11 @@ namespace Microsoft.Office.Interop.Excel
             _protected = Equals(Contents, true);
         }
 
+        public void Unprotect(object Password)
+        {
+            _protected = false;
+        }
+
         internal static Worksheet FromCsv(string text)
         {
             Worksheet sheet = new Worksheet();
