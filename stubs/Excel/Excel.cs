@@ -108,7 +108,6 @@ namespace Microsoft.Office.Interop.Excel
 
         internal readonly List<Column> ColumnList = new List<Column>();
         internal readonly Dictionary<int, Font> RowFonts = new Dictionary<int, Font>();
-        internal readonly Dictionary<int, Interior> RowInteriors = new Dictionary<int, Interior>();
         private bool _protected;
 
         internal Column Col(int column)
@@ -318,7 +317,7 @@ namespace Microsoft.Office.Interop.Excel
 
         public Validation Validation => _sheet.At(_row, _column).Validation ??= new Validation();
         public Font Font => _sheet.RowFonts.TryGetValue(_row, out Font font) ? font : _sheet.RowFonts[_row] = new Font();
-        public Interior Interior => _sheet.RowInteriors.TryGetValue(_row, out Interior interior) ? interior : _sheet.RowInteriors[_row] = new Interior();
+        public Interior Interior => new Interior();
 
         public bool Locked
         {
@@ -389,7 +388,7 @@ namespace Microsoft.Office.Interop.Excel
         public object Bold { get; set; }
     }
 
-    /// <summary>Kept but not written: the stand-in has no colour palette.</summary>
+    /// <summary>Not kept: the stand-in has no colour palette.</summary>
     public class Interior
     {
         public object ColorIndex { get; set; }
