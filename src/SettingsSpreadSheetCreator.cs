@@ -52,7 +52,7 @@ namespace SettingsExport
 		{
 			
 			int state=0;
-			string xmls_path="", cvs_path="", xls_path="", log_file=null;
+			string xmls_path="", csv_path="", xls_path="", log_file=null;
 			
 			bool excelExists2003=true;
 			bool excelExists2007=true;
@@ -89,7 +89,7 @@ namespace SettingsExport
 					// -xls first means XLS to CSV.
 					if (state==0)
 						state=1;
-					cvs_path=args[++i];
+					csv_path=args[++i];
 				}
 				if (args[i]=="-xls")
 				{
@@ -107,16 +107,16 @@ namespace SettingsExport
 			String tmpPath;
 			
 			//creates the hastable that will contain info about the settings
-			SettingsXMLExtractor extrator=new SettingsXMLExtractor(log_file);
+			SettingsXMLExtractor extractor=new SettingsXMLExtractor(log_file);
 			if (Directory.Exists(xmls_path))
 			{
 				//retrieve settings informations from XML files
 				String[] xml_files=Directory.GetFiles(xmls_path,"*.xml");
 				for(int i=0;i<xml_files.Length;++i)
 				{
-					extrator.Open(xml_files[i]);
-					extrator.RetrieveAttributes();
-					extrator.Close();
+					extractor.Open(xml_files[i]);
+					extractor.RetrieveAttributes();
+					extractor.Close();
 				}
 			}
 			else
@@ -127,7 +127,7 @@ namespace SettingsExport
 			String input_dir="", output_dir="", input_name="", output_name="";
 			if (state==1) //csv to xls
 			{
-			   input_dir= cvs_path;
+			   input_dir= csv_path;
 			   output_dir=xls_path;
 			   input_name="*.csv";
 			   output_name=".xls";
@@ -138,7 +138,7 @@ namespace SettingsExport
 				if (state==2) 
 				{
 			   	    input_dir= xls_path;
-			   	    output_dir=cvs_path;
+			   	    output_dir=csv_path;
 			        input_name="*.xls";
 			        output_name=".csv";
 				}
@@ -162,7 +162,7 @@ namespace SettingsExport
 					
 					// The maker calls must run in this order, with ProtectSheet last so the
 					// earlier edits are made before the sheet is locked.
-					QUARIMEXSettingsConstraintMaker maker=new QUARIMEXSettingsConstraintMaker(worker._book,extrator._GlobalList,".csv");
+					QUARIMEXSettingsConstraintMaker maker=new QUARIMEXSettingsConstraintMaker(worker._book,extractor._GlobalList,".csv");
 					
 					maker.FormatXLSSheet();
 					maker.InsertRoles();
@@ -180,7 +180,7 @@ namespace SettingsExport
 					{
 						if (worker.OpenXLSFile(input_dir)!=0) { worker.Quit(); Environment.Exit(-1); }
 					
-						QUARIMEXSettingsConstraintMaker maker=new QUARIMEXSettingsConstraintMaker(worker._book,extrator._GlobalList,".xls");
+						QUARIMEXSettingsConstraintMaker maker=new QUARIMEXSettingsConstraintMaker(worker._book,extractor._GlobalList,".xls");
 					
 						maker.FormatCSV();
 						
@@ -205,7 +205,7 @@ namespace SettingsExport
 					{
 						if (worker.OpenCSVFile(input_files[k])!=0) continue;
 						
-						QUARIMEXSettingsConstraintMaker maker=new QUARIMEXSettingsConstraintMaker(worker._book,extrator._GlobalList,".csv");
+						QUARIMEXSettingsConstraintMaker maker=new QUARIMEXSettingsConstraintMaker(worker._book,extractor._GlobalList,".csv");
 						
 						maker.FormatXLSSheet();
 						maker.InsertRoles();
@@ -224,7 +224,7 @@ namespace SettingsExport
 						{
 							if (worker.OpenXLSFile(input_files[k])!=0) continue;
 						
-							QUARIMEXSettingsConstraintMaker maker=new QUARIMEXSettingsConstraintMaker(worker._book,extrator._GlobalList,".xls");
+							QUARIMEXSettingsConstraintMaker maker=new QUARIMEXSettingsConstraintMaker(worker._book,extractor._GlobalList,".xls");
 						
 							maker.FormatCSV();
 							
