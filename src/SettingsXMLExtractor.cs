@@ -165,24 +165,24 @@ namespace SettingsExport
 			    while (_reader.NodeType!=XmlNodeType.Element);
 			}
 			// The loop below ends at the end tag of this element.
-			string startNodeHypType=_reader.Name; //would be either value range or enum
-			String contrainText;
+			string constraintElementName=_reader.Name; //would be either value range or enum
+			String constraintText;
 			
 			_reader.Read();
 			do
 			{
 				if (_reader.Name=="st:min" && (_reader.NodeType==XmlNodeType.Element))
 				{
-					contrainText=_reader.ReadString();
+					constraintText=_reader.ReadString();
 					iAttr._constraint=new MinMaxConstraint();
-					((MinMaxConstraint)iAttr._constraint).min=contrainText;
+					((MinMaxConstraint)iAttr._constraint).min=constraintText;
 				}
 				// Assumes st:min came first and created the MinMaxConstraint; a max without a min
 				// would hit a null cast.
 				if (_reader.Name=="st:max" && (_reader.NodeType==XmlNodeType.Element))
 				{
-					contrainText=_reader.ReadString();
-					((MinMaxConstraint)iAttr._constraint).max=contrainText;
+					constraintText=_reader.ReadString();
+					((MinMaxConstraint)iAttr._constraint).max=constraintText;
 				}
 				if (_reader.Name=="st:enum" && (_reader.NodeType==XmlNodeType.Element))
 				{
@@ -193,8 +193,8 @@ namespace SettingsExport
 					{
 						if(_reader.Name=="st:value")
 						{
-							contrainText=_reader.ReadString();
-							((EnumConstraint)iAttr._constraint).AddValue(contrainText);
+							constraintText=_reader.ReadString();
+							((EnumConstraint)iAttr._constraint).AddValue(constraintText);
 						}			
 						_reader.Read();
 					} 
@@ -209,19 +209,19 @@ namespace SettingsExport
 					{
 						_reader.ReadToFollowing("st:value");
 						iAttr.default_values=new ArrayList();
-						contrainText=_reader.ReadString();
-						iAttr.default_values.Add(contrainText);
+						constraintText=_reader.ReadString();
+						iAttr.default_values.Add(constraintText);
 					}
 					else
 					{
-						contrainText="";
+						constraintText="";
 						iAttr.default_values=new ArrayList();
 						do
 						{
 							if(_reader.Name=="st:value")
 							{
-								contrainText=_reader.ReadString();
-								iAttr.default_values.Add(contrainText);
+								constraintText=_reader.ReadString();
+								iAttr.default_values.Add(constraintText);
 							}			
 							_reader.Read();
 						} 
@@ -231,7 +231,7 @@ namespace SettingsExport
 				
 				_reader.Read();
 			}
-			while((_reader.NodeType!=XmlNodeType.EndElement || _reader.Name!=startNodeHypType) && !_reader.EOF);
+			while((_reader.NodeType!=XmlNodeType.EndElement || _reader.Name!=constraintElementName) && !_reader.EOF);
 			return 0;
 		}
 		
