@@ -157,15 +157,15 @@ namespace SettingsExport
                             }
                             else if (type == typeof(MinMaxConstraint))
                             {
-                                int indexDefault = 12; // the first "Value" column
-                                range = (Microsoft.Office.Interop.Excel.Range)used.Cells[i, indexDefault];
+                                int valueColumn = 12; // the first "Value" column
+                                range = (Microsoft.Office.Interop.Excel.Range)used.Cells[i, valueColumn];
 
                                 // Walks the value columns in steps of two, starting at column 12,
                                 // because each value is followed by its default column (see
                                 // InsertDefaults). It stops at the first empty value or past the
                                 // used columns, so a gap hides every later value from the check.
                                 while (range != null && range.Value2 != null
-                                    && !(indexDefault > used.Columns.Count))
+                                    && !(valueColumn > used.Columns.Count))
                                 {
                                     // min and max are parsed under the current thread culture,
                                     // which the worker sets to en-US, so "1.5" reads as 1.5. Text
@@ -184,8 +184,8 @@ namespace SettingsExport
                                     range.Validation.ShowError = true;
                                     range.Validation.ShowInput = true;
 
-                                    indexDefault += 2;
-                                    range = (Microsoft.Office.Interop.Excel.Range)used.Cells[i, indexDefault];
+                                    valueColumn += 2;
+                                    range = (Microsoft.Office.Interop.Excel.Range)used.Cells[i, valueColumn];
                                 }
                             }
                         }
@@ -317,14 +317,13 @@ namespace SettingsExport
 
                     if (range != null)
                     {
-                        string schemeName = "";
+                        string attributeName = "";
                         if (range.Value2 != null)
-                            schemeName = range.Value2.ToString();
+                            attributeName = range.Value2.ToString();
 
-                        // A default is written only when the row has a value in the column to its
-                        // left. Despite its name, schemeName holds the column 4 cell, which is the
-                        // attribute name.
-                        if (schemeName != "" && ((Excel.Range)excelWorksheet.Cells[i, currentColumn - 1]).Value2 != null)
+                        // A default is written only when the row has an attribute name (column 4)
+                        // and a value in the column to its left.
+                        if (attributeName != "" && ((Excel.Range)excelWorksheet.Cells[i, currentColumn - 1]).Value2 != null)
                         {
                             // insert "Default" header
                             ((Excel.Range)excelWorksheet.Cells[1, currentColumn]).Value2 = "Default";
