@@ -73,8 +73,7 @@ namespace SettingsExport
                     secondHash = (Hashtable)_table[schemeName];
                     if (secondHash.ContainsKey(attributeName))
                     {
-                        Attribute hint = (Attribute)secondHash[attributeName];
-                        return hint;
+                        return (Attribute)secondHash[attributeName];
                     }
                 }
             }
@@ -179,8 +178,8 @@ namespace SettingsExport
                                     range.Validation.IgnoreBlank = false;
                                     range.Validation.ErrorTitle = "Invalid value";
                                     range.Validation.ErrorMessage = "Please enter a valid attribute value between "
-                                        + ((MinMaxConstraint)att._constraint).min.ToString() + " and "
-                                        + ((MinMaxConstraint)att._constraint).max.ToString();
+                                        + ((MinMaxConstraint)att._constraint).min + " and "
+                                        + ((MinMaxConstraint)att._constraint).max;
                                     range.Validation.ShowError = true;
                                     range.Validation.ShowInput = true;
 

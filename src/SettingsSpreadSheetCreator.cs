@@ -154,8 +154,6 @@ namespace SettingsExport
 			// directory.
 			if ((File.GetAttributes(input_dir) & FileAttributes.Directory) != FileAttributes.Directory)
 			{
-				int lastSlash=input_dir.LastIndexOf("\\");
-				
 				if (state==1)
 				{
 					if (worker.OpenCSVFile(input_dir)!=0) { worker.Quit(); Environment.Exit(-1); }
@@ -170,8 +168,7 @@ namespace SettingsExport
 					maker.InsertDefaults();
 					maker.AddValuesConstraints();
 					maker.ProtectSheet();
-					tmpPath=output_dir;
-					worker.SaveAsXLS(tmpPath);
+					worker.SaveAsXLS(output_dir);
 					worker.Close();	
 			    }
 				else
@@ -184,8 +181,7 @@ namespace SettingsExport
 					
 						maker.FormatCSV();
 						
-						tmpPath=output_dir;
-						worker.SaveAsCSV(tmpPath);
+						worker.SaveAsCSV(output_dir);
 						worker.Close();	
 					}
 				}//end csv to xls or xls to csv
